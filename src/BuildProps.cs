@@ -51,9 +51,10 @@ namespace Ixledor {
                 Assembly thisExe = Assembly.GetExecutingAssembly();
 
                 System.IO.Stream file = thisExe.GetManifestResourceStream("Ixledor." + BUILDPROPS_FILENAME);
-                System.IO.StreamReader reader = new System.IO.StreamReader(file);
-
-                BuildPropsSingleton = (BuildProps)serializer.Deserialize(reader);
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(file))
+                {
+                    BuildPropsSingleton = (BuildProps)serializer.Deserialize(reader);
+                }
                 if (BuildPropsSingleton == null)
                 {   // file was corrupted or something, create default
                     BuildPropsSingleton = new BuildProps();
@@ -69,9 +70,10 @@ namespace Ixledor {
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(BuildProps));
-                System.IO.TextWriter writer = new System.IO.StreamWriter(BUILDPROPS_FILENAME);
-                serializer.Serialize(writer, Props);
-                writer.Close();
+                using (System.IO.TextWriter writer = new System.IO.StreamWriter(BUILDPROPS_FILENAME))
+                {
+                    serializer.Serialize(writer, Props);
+                }
             }
             catch (Exception e)
             {
