@@ -55,7 +55,7 @@ namespace Ixledor
 
         public static VersionInfo GetCurrentVersion(string urlVars)
         {
-            string url = "http://" +
+            string url = "https://" +
                  BuildProps.Props.updatesSub +
                  "." +
                  BuildProps.Props.baseUrl +
