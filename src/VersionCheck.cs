@@ -79,7 +79,7 @@ namespace Ixledor
                 int major = 0;
                 int minor = 0;
                 int build = 0;
-                int stable = 0;
+                int revision = 0;
                 string message = "";
                 string downloadUrl = "";
                 DateTime releaseDate = DateTime.MaxValue;
@@ -107,7 +107,7 @@ namespace Ixledor
                                     build = Convert.ToInt32(splits[1].Trim());
                                     break;
                                 case "VersionRevision":
-                                    stable = Convert.ToInt32(splits[1].Trim());
+                                    revision = Convert.ToInt32(splits[1].Trim());
                                     break;
                                 case "DownloadURL":
                                     downloadUrl = splits[1].Trim();
@@ -121,7 +121,7 @@ namespace Ixledor
                 }
                 request.GetResponse().Close();
 
-                var onlineVersion = new Version(major, minor, build, stable);
+                var onlineVersion = new Version(major, minor, build, revision);
 
                 var info = new VersionInfo();
                 info.version = onlineVersion;
