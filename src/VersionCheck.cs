@@ -121,10 +121,8 @@ namespace Ixledor
                 }
                 request.GetResponse().Close();
 
-                var onlineVersion = new Version(major, minor, build, revision);
-
                 var info = new VersionInfo();
-                info.version = onlineVersion;
+                info.version = new Version(major, minor, build, revision);
                 info.message = message;
                 info.url = downloadUrl;
                 info.releaseDate = releaseDate;
