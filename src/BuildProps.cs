@@ -48,9 +48,9 @@ namespace Ixledor {
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(BuildProps));
-                Assembly thisExe = Assembly.GetExecutingAssembly();
+                Assembly thisAssembly = Assembly.GetExecutingAssembly();
 
-                System.IO.Stream file = thisExe.GetManifestResourceStream("Ixledor." + BUILDPROPS_FILENAME);
+                System.IO.Stream file = thisAssembly.GetManifestResourceStream("Ixledor." + BUILDPROPS_FILENAME);
                 using (System.IO.StreamReader reader = new System.IO.StreamReader(file))
                 {
                     BuildPropsSingleton = (BuildProps)serializer.Deserialize(reader);
